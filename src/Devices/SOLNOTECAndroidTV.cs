@@ -393,7 +393,7 @@ namespace SOLNOTEC.Devices
                 }
                 else if (message.has(8)) this.txFeatures(new SOLNOTECProtoWriter().message(9, new SOLNOTECProtoWriter().integer(1, message.message(8).integer(1))), true);
                 else if (message.has(20)) this.commitApp(message.message(20).message(1).text(12));
-                else if (message.has(40)) this.player.onPower(message.message(40).flag(1));
+                else if (message.has(40)) this.player.setDevicePower(message.message(40).flag(1));
                 else if (message.has(50))
                 {
                     SOLNOTECProto info = message.message(50);
@@ -421,7 +421,7 @@ namespace SOLNOTEC.Devices
             // Masks the reported capabilities with 615. The same masked value is sent back below
             // and again when field 2 arrives.
             this.rxCapabilities = receive.integer(1) & 615;
-            this.player.onDeviceInfo(this.vendor, this.model, this.version);
+            this.player.setStaticProperty(this.vendor, this.model, this.version);
             // A missing bit 2 is reported, but the reply is still sent.
             if ((this.rxCapabilities & 2) == 0)
             {
@@ -442,7 +442,7 @@ namespace SOLNOTEC.Devices
             // Empty names and repeats of the current app raise nothing.
             if (app.Length == 0 || app == this.currentApp) return;
             this.currentApp = app;
-            this.player.onApp(app);
+            this.player.setPlaybackAppName(app);
             if (this.onApp != null) this.onApp(app);
         }
 

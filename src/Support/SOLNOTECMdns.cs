@@ -22,6 +22,11 @@ namespace SOLNOTEC.Support
         public Action<string> onConsole;
         public Action<string, Exception> onException;
         public Action<SOLNOTECMdnsService> onFound;
+        /// <summary>
+        /// Where Browse sends its queries and listens; a run or test sets 127.0.0.1 and a free port.
+        /// </summary>
+        public string groupAddress = "224.0.0.251";
+        public int groupPort = 5353;
 
         /// <summary>
         /// Guards every collection below, because the receive threads write them while Browse reads
@@ -87,9 +92,9 @@ namespace SOLNOTEC.Support
 
                 byte[] queryQU = query(disc, true);
                 byte[] queryQM = query(disc, false);
-                IPEndPoint group = new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353);
+                IPEndPoint group = new IPEndPoint(IPAddress.Parse(groupAddress), groupPort);
                 List<sock> ss = new List<sock>();
-                using (SOLNOTECUdp rx = new SOLNOTECUdp("224.0.0.251", 5353, true, false, true, true))
+                using (SOLNOTECUdp rx = new SOLNOTECUdp(groupAddress, groupPort, true, false, true, true))
                 {
                     try
                     {

@@ -4,7 +4,6 @@ using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
-using SOLNOTEC.Logging;
 using SOLNOTEC.SDK.EntityModel.AV;
 using SOLNOTEC.SDK.Host;
 using System;
