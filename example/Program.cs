@@ -26,10 +26,10 @@ while ((line = Console.ReadLine()) != null) {
 	if (words.Length == 0) continue;
 	if (words[0] == "quit") break;
 	if (words[0] == "set") {
-		// set <id> <value> ...: one configuration step
+		// set <id> <value> ...: one configuration step; "" is an empty value
 		var values = new Dictionary<string, DriverEntityValue>();
 		for (int i = 1; i + 1 < words.Length; i += 2)
-			values[words[i]] = long.TryParse(words[i + 1], out long number) ? new DriverEntityValue(number) : new DriverEntityValue(words[i + 1]);
+			values[words[i]] = long.TryParse(words[i + 1], out long number) ? new DriverEntityValue(number) : new DriverEntityValue(words[i + 1] == "\"\"" ? string.Empty : words[i + 1]);
 		ConfigurationItemErrors errors = controller.ApplyStep("apply", values);
 		Console.WriteLine(errors == null ? "host: applied" : "host: errors | " + string.Join(", ", errors.Select(e => e.Key + "=" + e.Value)));
 	}
