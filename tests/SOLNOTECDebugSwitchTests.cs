@@ -33,7 +33,7 @@ public class SOLNOTECDebugSwitchTests : IDisposable
     }
 
     [Fact]
-    public void FlagFilesTurnTracingOnAndOff()
+    public void flagFilesTurnTracingOnAndOff()
     {
         List<bool> changes = new List<bool>();
         List<string> traced = new List<string>();
@@ -45,14 +45,19 @@ public class SOLNOTECDebugSwitchTests : IDisposable
             debug.Log("before");
             Assert.False(debug.isOn);
 
+            int count = 0;
             foreach (string name in new string[] { this.assembly.GetName().Name, "any" })
             {
                 string flag = Path.Combine(this.folder, name);
                 File.WriteAllText(flag, "");
-                Assert.True(waitFor(() => debug.isOn));
+                // onChanged comes after the logger has started
+                Assert.True(waitFor(() => { lock (changes) return changes.Count == count + 1; }));
+                Assert.True(debug.isOn);
                 debug.Log(name);
                 File.Delete(flag);
-                Assert.True(waitFor(() => !debug.isOn));
+                Assert.True(waitFor(() => { lock (changes) return changes.Count == count + 2; }));
+                Assert.False(debug.isOn);
+                count += 2;
             }
             Assert.True(waitFor(() => { lock (traced) return traced.Count == 2; }));
             lock (traced) Assert.Equal(new string[] { this.assembly.GetName().Name, "any" }, traced);
@@ -61,7 +66,7 @@ public class SOLNOTECDebugSwitchTests : IDisposable
     }
 
     [Fact]
-    public void AtStartAlsoOnAndDisposeRules()
+    public void atStartAlsoOnAndDisposeRules()
     {
         string any = Path.Combine(this.folder, "any");
         int evaluated = 0;

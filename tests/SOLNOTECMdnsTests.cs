@@ -91,7 +91,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void BrowseFindsEachInstanceOnceWithItsRecords()
+        public void browseFindsEachInstanceOnceWithItsRecords()
         {
             string lr = "Living Room." + Svc, bed = "Bedroom." + Svc;
             byte[] first = Msg(true,
@@ -114,7 +114,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void BrowseParsesCompressionAndSkipsQueriesAndTruncatedRecords()
+        public void browseParsesCompressionAndSkipsQueriesAndTruncatedRecords()
         {
             // Compressed: the PTR target, SRV owner, SRV target and A owner all use pointers.
             int svcAt = 12, localAt = svcAt + 1 + 17 + 1 + 4;

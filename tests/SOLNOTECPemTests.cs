@@ -29,7 +29,7 @@ namespace SOLNOTEC.Tests
 
         // Job 11: selfSigned + certificate give a client certificate that a TLS server accepts.
         [Fact]
-        public async Task SelfSignedCertificateLinksOverTlsAndHeartbeatDrops()
+        public async Task selfSignedCertificateLinksOverTlsAndHeartbeatDrops()
         {
             X509Certificate2 client = identity("client"), server = identity("server");
             Assert.True(client.HasPrivateKey);
@@ -78,7 +78,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void RsaKeyReadsPkcs1AndPkcs8AndRejectsBadInput()
+        public void rsaKeyReadsPkcs1AndPkcs8AndRejectsBadInput()
         {
             string certPem, keyPem;
             Assert.True(SOLNOTECPem.selfSigned("key", out certPem, out keyPem, 1));
@@ -102,7 +102,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void AutoReconnectRetriesAClosedPortUntilUnLink()
+        public void autoReconnectRetriesAClosedPortUntilUnLink()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
