@@ -31,7 +31,7 @@ while ((line = Console.ReadLine()) != null) {
 		for (int i = 1; i + 1 < words.Length; i += 2)
 			values[words[i]] = long.TryParse(words[i + 1], out long number) ? new DriverEntityValue(number) : new DriverEntityValue(words[i + 1] == "\"\"" ? string.Empty : words[i + 1]);
 		ConfigurationItemErrors errors = controller.ApplyStep("apply", values);
-		Console.WriteLine(errors == null ? "host: applied" : "host: errors | " + string.Join(", ", errors.Select(e => e.Key + "=" + e.Value)));
+		Console.WriteLine(errors == null ? "host: applied | configured " + controller.IsConfigured : "host: errors | " + string.Join(", ", errors.Select(e => e.Key + "=" + e.Value)));
 	}
 	else if (words[0] == "license" && words.Length == 2) driver.licenseStateChanged(words[1] == "on");
 	else if (!useHandler(words[0])) Console.WriteLine("host: unknown command");
