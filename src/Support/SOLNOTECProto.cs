@@ -67,7 +67,7 @@ namespace SOLNOTEC.Support
         // The nested message in a length-delimited field; empty when absent or malformed.
         public SOLNOTECProto message(int field)
         {
-            return SOLNOTECProto.tryParse(this.find(field) as byte[]) ?? new SOLNOTECProto();
+            return SOLNOTECProto.tryParse(this.bytes(field)) ?? new SOLNOTECProto();
         }
 
         public int integer(int field)
@@ -78,8 +78,14 @@ namespace SOLNOTEC.Support
 
         public string text(int field)
         {
-            byte[] value = this.find(field) as byte[];
+            byte[] value = this.bytes(field);
             return value == null ? null : Encoding.UTF8.GetString(value);
+        }
+
+        // The raw bytes of a length-delimited field; null when absent.
+        public byte[] bytes(int field)
+        {
+            return this.find(field) as byte[];
         }
 
         public bool flag(int field)

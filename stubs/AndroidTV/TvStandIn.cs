@@ -187,7 +187,7 @@ namespace AndroidTVStandIn
                 }
                 else if (message.has(40))
                 {
-                    byte[] secret = TvStandIn.field(TvStandIn.field(frame, 40), 1);
+                    byte[] secret = message.message(40).bytes(1);
                     if (expected != null && secret != null && secret.SequenceEqual(expected))
                     {
                         lock (this.lockState) this.paired.Add(TvStandIn.keyOf(link));
@@ -232,36 +232,6 @@ namespace AndroidTVStandIn
         private static SOLNOTECProtoWriter pairEnvelope(int status)
         {
             return new SOLNOTECProtoWriter().integer(1, 2).integer(2, status);
-        }
-
-        // The raw bytes of a length-delimited field (SOLNOTECProto reads them only as text); null
-        // when absent. The message has already parsed.
-        private static byte[] field(byte[] data, int number)
-        {
-            if (data == null) return null;
-            int pos = 0;
-            while (pos < data.Length)
-            {
-                ulong key = TvStandIn.varint(data, ref pos);
-                int type = (int)(key & 7);
-                if (type == 0) { TvStandIn.varint(data, ref pos); continue; }
-                int size = type == 1 ? 8 : type == 5 ? 4 : (int)TvStandIn.varint(data, ref pos);
-                if (type == 2 && (int)(key >> 3) == number) return data.Skip(pos).Take(size).ToArray();
-                pos += size;
-            }
-            return null;
-        }
-
-        private static ulong varint(byte[] data, ref int pos)
-        {
-            ulong value = 0;
-            for (int shift = 0; pos < data.Length; shift += 7)
-            {
-                byte b = data[pos++];
-                value |= (ulong)(b & 0x7F) << shift;
-                if ((b & 0x80) == 0) break;
-            }
-            return value;
         }
 
         private static string keyOf(TvLink link)
