@@ -29,7 +29,7 @@ namespace SOLNOTEC.Support
             {
                 byte[] raw = der(certificatePem, "CERTIFICATE");
                 RSAParameters rsa = rsaKey(privateKeyPem);
-                if (Type.GetType("System.Security.Cryptography.RSA") != null)
+                if (Type.GetType("System.Security.Cryptography.X509Certificates.X509CertificateCore, System.Security") != null)
                 {
                     return rsaXp(raw, rsa, onConsole);
                 }
