@@ -145,8 +145,8 @@ namespace SOLNOTEC.License
                 if (on == this.isOn) return;        // No change
                 CrestronConsole.PrintLine(this.module + " version " + this.driverVersion + " | driver debug tracing" + (on ? " enabled" : " disabled"));
                 this.isOn = on;
-                // Only turning on starts the logger; turning off leaves it running.
-                if (on) this.doStart();
+                // Turning on starts the logger; turning off stops it.
+                if (on) this.doStart(); else this.Logger.Stop();
             }
             // Raised outside the lock, so a listener can call back in.
             if (this.onChanged != null) this.onChanged(on);
@@ -166,7 +166,7 @@ namespace SOLNOTEC.License
         // Logger output, to the device console.
         private void printConsole(string message)
         {
-            CrestronConsole.PrintLine(this.module + " version " + message);
+            CrestronConsole.PrintLine(this.module + " version " + this.driverVersion + " | " + message);
         }
     }
 }
