@@ -21,7 +21,7 @@ namespace SOLNOTEC.Devices
         public const int cPairPort = 6467;
         public const string cService = "_androidtvremote2._tcp";
         public const string cCommonName = "SOLNOTEC Crestron Home";
-        private bool cTraceRx = false;
+        private bool _traceRx = false;
 
         public Action<string> onConsole;
         public Action<string, Exception> onException;
@@ -50,7 +50,7 @@ namespace SOLNOTEC.Devices
 
         private bool _enabled = true;
         public bool enabled { get { return _enabled; } set { _enabled = value; } }
-        public bool traceRx { get { return cTraceRx; } set { cTraceRx = value; } }
+        public bool traceRx { get { return _traceRx; } set { _traceRx = value; } }
 
         private string _model = string.Empty;
         public string model { get { return _model; } private set { _model = value; } }
@@ -89,22 +89,22 @@ namespace SOLNOTEC.Devices
         private RSAParameters certKey;
         public bool hasCertificate { get { return cert != null; } }
 
-        // Links (guarded by lockLockTx)
+        // Links (guarded by lockTx)
 
-        private SOLNOTECTcp tcp;       // v2 TLS connection (lockLockTx)
-        private SOLNOTECTcp pairTcp;   // v1 transaction connection (lockLockTx)
+        private SOLNOTECTcp tcp;       // v2 TLS connection (lockTx)
+        private SOLNOTECTcp pairTcp;   // v1 transaction connection (lockTx)
 
         // Receive
 
-        private readonly object lockLock = new object();
+        private readonly object lockRx = new object();
         private readonly List<byte> rxBuffer = new List<byte>();
         private readonly List<byte> rxPairBuffer = new List<byte>();
 
         // Pair response waiter (guarded by lockPair)
 
-        private readonly object lockLockTx = new object();
+        private readonly object lockTx = new object();
         private readonly object lockPair = new object();
-        private SOLNOTECProto rxWaiter;
+        private SOLNOTECProto rxAnswer;
 
         /// <summary>
         /// Capability bits from the TV's configure message, masked in onConfigure. They stay zero
@@ -116,7 +116,7 @@ namespace SOLNOTEC.Devices
         /// False from connect until the first frame that parses. A disconnect while it is still
         /// false counts as a failed attempt.
         /// </summary>
-        private bool isActiveFeaturesSent;
+        private bool isFrameReceived;
         /// <summary>
         /// Read without a lock by receive callbacks and by the pairing wait loop.
         /// </summary>
@@ -183,7 +183,7 @@ namespace SOLNOTEC.Devices
             if (this.onConsole != null) this.onConsole(string.Format("SOLNOTECAndroidTV.Link | host {0}:{1}", host, port));
             try
             {
-                lock (this.lockLockTx) return this.doLink(host, port);
+                lock (this.lockTx) return this.doLink(host, port);
             }
             catch (Exception e)
             {
@@ -200,7 +200,7 @@ namespace SOLNOTEC.Devices
             // The old link is disposed before the new one is built, so at most one remote link is
             // live.
             if (this.tcp != null) this.tcp.Dispose();
-            lock (this.lockLock) this.rxBuffer.Clear();
+            lock (this.lockRx) this.rxBuffer.Clear();
             this.player.onException = this.onException;
             this.player.isAvailable = false;
             // The player is reported even when the host or certificate check below fails: first
@@ -236,7 +236,7 @@ namespace SOLNOTEC.Devices
             link.enableKeepAlive();
             this.tcp = link;
 
-            // Dispose does not take lockLockTx, so closing may have begun while this link was
+            // Dispose does not take lockTx, so closing may have begun while this link was
             // being built.
             if (this.isClosing) { link.Dispose(); return false; }
             return link.Link(host, port <= 0 ? SOLNOTECAndroidTV.cPort : port, false);
@@ -246,11 +246,11 @@ namespace SOLNOTEC.Devices
         {
             if (this.onConsole != null) this.onConsole("SOLNOTECAndroidTV.UnLink");
             if (this.isClosing) return;
-            lock (this.lockLockTx)
+            lock (this.lockTx)
             {
                 if (this.tcp != null) this.tcp.UnLink();
             }
-            // Runs outside lockLockTx; it only touches player state.
+            // Runs outside lockTx; it only touches player state.
             this.setAvailable(false);
         }
 
@@ -260,16 +260,16 @@ namespace SOLNOTEC.Devices
         {
             if (this.onConsole != null) this.onConsole("SOLNOTECAndroidTV.onConnected");
             // Bytes left from the previous connection would misalign the length prefixes.
-            lock (this.lockLock) this.rxBuffer.Clear();
-            this.isActiveFeaturesSent = false;
+            lock (this.lockRx) this.rxBuffer.Clear();
+            this.isFrameReceived = false;
         }
 
         private void onDisconnected()
         {
-            if (this.onConsole != null) this.onConsole(string.Format("SOLNOTECAndroidTV.onDisconnected | was connected {0}", this.isActiveFeaturesSent));
+            if (this.onConsole != null) this.onConsole(string.Format("SOLNOTECAndroidTV.onDisconnected | was connected {0}", this.isFrameReceived));
             this.setAvailable(false);
             // A connection that closes before any frame arrived is treated like a refused one.
-            if (!this.isActiveFeaturesSent) this.onLinkFailed();
+            if (!this.isFrameReceived) this.onLinkFailed();
         }
 
         // TLS failed: count it as a failed attempt.
@@ -354,18 +354,18 @@ namespace SOLNOTEC.Devices
             {
                 // The lock keeps the buffer consistent against the clears in doLink and
                 // onConnected.
-                lock (this.lockLock) frames = SOLNOTECAndroidTV.deframe(this.rxBuffer, buffer);
+                lock (this.lockRx) frames = SOLNOTECAndroidTV.deframe(this.rxBuffer, buffer);
             }
             catch (Exception e)
             {
                 if (this.onConsole != null) this.onConsole("SOLNOTECAndroidTV.onRx | deframe failed " + e.Message);
                 // After a framing error the position of the next prefix is unknown, so everything
                 // buffered is discarded.
-                lock (this.lockLock) this.rxBuffer.Clear();
+                lock (this.lockRx) this.rxBuffer.Clear();
                 return;
             }
             // Frames are handled outside the lock.
-            foreach (var sent in frames) this.processFrame(sent);
+            foreach (var received in frames) this.processFrame(received);
         }
 
         private void processFrame(byte[] frame)
@@ -373,7 +373,7 @@ namespace SOLNOTEC.Devices
             var message = SOLNOTECProto.tryParse(frame);
             if (message == null) return;
             // Any frame that parses clears the failure count.
-            this.isActiveFeaturesSent = true;
+            this.isFrameReceived = true;
             this.retryCount = 0;
             // Field 8 frames are logged only while traceRx is on.
             if (this.traceRx || !message.has(8)) if (this.onConsole != null) this.onConsole(string.Format("SOLNOTECAndroidTV.processFrame | {0}", message));
@@ -427,12 +427,12 @@ namespace SOLNOTEC.Devices
             {
                 if (this.onError != null) this.onError("SOLNOTECAndroidTV.onConfigure | remote-key feature missing");
             }
-            SOLNOTECProtoWriter info_out = new SOLNOTECProtoWriter()
+            SOLNOTECProtoWriter infoOut = new SOLNOTECProtoWriter()
                 .integer(3, 1)
                 .text(4, "SOLNOTEC TV")
                 .text(5, "SOLNOTEC")
                 .text(6, "1.0.0");
-            this.txFeatures(new SOLNOTECProtoWriter().message(1, new SOLNOTECProtoWriter().integer(1, this.rxCapabilities).message(2, info_out)), true);
+            this.txFeatures(new SOLNOTECProtoWriter().message(1, new SOLNOTECProtoWriter().integer(1, this.rxCapabilities).message(2, infoOut)), true);
         }
 
         private void commitApp(string app)
@@ -501,16 +501,16 @@ namespace SOLNOTEC.Devices
         public bool startPairing(string host, string clientName = "Crestron Home", int port = SOLNOTECAndroidTV.cPairPort)
         {
             if (this.onConsole != null) this.onConsole(string.Format("SOLNOTECAndroidTV.startPairing | host {0}:{1} | client {2}", host, port, clientName));
-            // lockLockTx is held for the whole exchange, so Link, finishPairing and another
+            // lockTx is held for the whole exchange, so Link, finishPairing and another
             // startPairing wait until it completes or times out.
-            lock (this.lockLockTx)
+            lock (this.lockTx)
             {
                 try
                 {
                     if (this.isClosing) return false;
                     // A previous pairing link is discarded, so only one exchange runs at a time.
                     if (this.pairTcp != null) this.pairTcp.Dispose();
-                    lock (this.lockLock) this.rxPairBuffer.Clear();
+                    lock (this.lockRx) this.rxPairBuffer.Clear();
                     if (this.cert == null)
                     {
                         if (this.onError != null) this.onError("SOLNOTECAndroidTV.startPairing | no client certificate (setCertificate)");
@@ -537,11 +537,11 @@ namespace SOLNOTEC.Devices
                         return false;
                     }
 
-                    var reqRequest = new SOLNOTECProtoWriter().text(1, SOLNOTECAndroidTV.cCommonName).text(2, clientName ?? "SOLNOTEC");
+                    var pairingRequest = new SOLNOTECProtoWriter().text(1, SOLNOTECAndroidTV.cCommonName).text(2, clientName ?? "SOLNOTEC");
                     // Three round trips, in order: field 10 answered by 11, 20 by 20, and 30 by
                     // 31. A null answer stops the exchange with the link left open. Result 402
                     // throws and closes the link.
-                    if (this.pairTransaction(SOLNOTECAndroidTV.pairEnvelope().message(10, reqRequest), 11) == null) return false;
+                    if (this.pairTransaction(SOLNOTECAndroidTV.pairEnvelope().message(10, pairingRequest), 11) == null) return false;
 
                     // Options
                     var enc = new SOLNOTECProtoWriter().integer(1, 3).integer(2, 6);
@@ -555,7 +555,7 @@ namespace SOLNOTEC.Devices
                     if (this.onConsole != null) this.onConsole("SOLNOTECAndroidTV.startPairing | configured; TV should be showing a code");
                     return true;
                 }
-                catch (InvalidAddressException) { this.cancelPairing(); return false; }
+                catch (PairingAbortedException) { this.cancelPairing(); return false; }
                 catch (Exception e)
                 {
                     if (this.onException != null) this.onException("SOLNOTECAndroidTV.startPairing", e);
@@ -569,7 +569,7 @@ namespace SOLNOTEC.Devices
         public Nullable<bool> finishPairing(string code)
         {
             if (this.onConsole != null) this.onConsole("SOLNOTECAndroidTV.finishPairing | code " + code);
-            lock (this.lockLockTx)
+            lock (this.lockTx)
             {
                 try
                 {
@@ -600,10 +600,10 @@ namespace SOLNOTEC.Devices
                     using (var sha = SHA256.Create())
                     {
                         var data = new List<byte>();
-                        data.AddRange(SOLNOTECAndroidTV.fixed32(this.certKey.Modulus));
-                        data.AddRange(SOLNOTECAndroidTV.fixed32(this.certKey.Exponent));
-                        data.AddRange(SOLNOTECAndroidTV.fixed32(tvKey.Modulus));
-                        data.AddRange(SOLNOTECAndroidTV.fixed32(tvKey.Exponent));
+                        data.AddRange(SOLNOTECAndroidTV.trimLeadingZeros(this.certKey.Modulus));
+                        data.AddRange(SOLNOTECAndroidTV.trimLeadingZeros(this.certKey.Exponent));
+                        data.AddRange(SOLNOTECAndroidTV.trimLeadingZeros(tvKey.Modulus));
+                        data.AddRange(SOLNOTECAndroidTV.trimLeadingZeros(tvKey.Exponent));
                         data.AddRange(SOLNOTECAndroidTV.hexBytes(code.Substring(2)));
                         hash = sha.ComputeHash(data.ToArray());
                     }
@@ -628,7 +628,7 @@ namespace SOLNOTEC.Devices
                     if (this.onConsole != null) this.onConsole("SOLNOTECAndroidTV.finishPairing | paired");
                     return true;
                 }
-                catch (InvalidAddressException) { this.cancelPairing(); return false; }
+                catch (PairingAbortedException) { this.cancelPairing(); return false; }
                 catch (Exception e)
                 {
                     if (this.onException != null) this.onException("SOLNOTECAndroidTV.finishPairing", e);
@@ -641,7 +641,7 @@ namespace SOLNOTEC.Devices
         public void cancelPairing()
         {
             if (this.onConsole != null) this.onConsole("SOLNOTECAndroidTV.cancelPairing");
-            // Does not take lockLockTx, so it can run while a pairing call waits in another
+            // Does not take lockTx, so it can run while a pairing call waits in another
             // thread. Clearing pairTcp plus the pulse ends that wait.
             var link = this.pairTcp;
             this.pairTcp = null;
@@ -669,7 +669,7 @@ namespace SOLNOTEC.Devices
             {
                 // Cleared before sending so that an answer left from an earlier exchange is not
                 // taken as this one's.
-                this.rxWaiter = null;
+                this.rxAnswer = null;
                 answer = null;
                 if (link.TxSend(SOLNOTECAndroidTV.frame(request)))
                 {
@@ -677,14 +677,14 @@ namespace SOLNOTEC.Devices
                     // The wait ends on an answer, on closing, when the link is replaced or
                     // dropped, or after 10000 ms in total. The remaining time is recomputed after
                     // every wake-up.
-                    while (this.rxWaiter == null && !this.isClosing && this.pairTcp == link && link.isConnected)
+                    while (this.rxAnswer == null && !this.isClosing && this.pairTcp == link && link.isConnected)
                     {
                         int remaining = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
                         if (remaining <= 0) break;
                         // Wait releases lockPair so pairOnRx can store the answer and pulse.
                         Monitor.Wait(this.lockPair, remaining);
                     }
-                    answer = this.rxWaiter;
+                    answer = this.rxAnswer;
                 }
             }
             if (answer == null)
@@ -698,7 +698,7 @@ namespace SOLNOTEC.Devices
             {
                 if (this.onError != null) this.onError("SOLNOTECAndroidTV.pairTransaction | TV already in pairing");
                 // 402 aborts the whole exchange through the exception rather than a null return.
-                throw new InvalidAddressException();
+                throw new PairingAbortedException();
             }
             if (result != 200 || !answer.has(response))
             {
@@ -715,24 +715,24 @@ namespace SOLNOTEC.Devices
             List<byte[]> frames;
             try
             {
-                lock (this.lockLock) frames = SOLNOTECAndroidTV.deframe(this.rxPairBuffer, buffer);
+                lock (this.lockRx) frames = SOLNOTECAndroidTV.deframe(this.rxPairBuffer, buffer);
             }
             catch (Exception e)
             {
                 if (this.onConsole != null) this.onConsole("SOLNOTECAndroidTV.pairOnRx | deframe failed " + e.Message);
-                lock (this.lockLock) this.rxPairBuffer.Clear();
+                lock (this.lockRx) this.rxPairBuffer.Clear();
                 return;
             }
-            foreach (var sent in frames)
+            foreach (var received in frames)
             {
-                var message = SOLNOTECProto.tryParse(sent);
+                var message = SOLNOTECProto.tryParse(received);
                 if (this.onConsole != null) this.onConsole(string.Format("SOLNOTECAndroidTV.pairOnRx | {0}", message));
                 if (message == null) continue;
                 lock (this.lockPair)
                 {
                     // Each parsed frame overwrites the last; with several in one chunk, the waiter
                     // sees the final one.
-                    this.rxWaiter = message;
+                    this.rxAnswer = message;
                     Monitor.PulseAll(this.lockPair);
                 }
             }
@@ -754,7 +754,7 @@ namespace SOLNOTEC.Devices
         }
 
         // SHA term: the bytes past leading zeroes (at least one byte kept).
-        private static byte[] fixed32(byte[] value)
+        private static byte[] trimLeadingZeros(byte[] value)
         {
             // Example: 00 01 00 01 gives 01 00 01. A lone 00 stays 00, and an empty array stays
             // empty.
@@ -768,6 +768,6 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Ends a pairing exchange early. Both pairing methods catch it and call cancelPairing.
         /// </summary>
-        private class InvalidAddressException : Exception { }
+        private class PairingAbortedException : Exception { }
     }
 }
