@@ -9,7 +9,7 @@ namespace SOLNOTEC.SDK.AndroidTV {
 		/// <param name="a"></param>
 		void threadStartConnect(object? a) {
 			// the instance doConnect stored, so a failure clears it and the next apply connects again
-			string address = prevPairedAddress;
+			string address = prevAddress;
 			try {
 				if (disposing) return;
 				if (doCertificate() && tv.Link(savedHost, (int)nd.getLong(sName("EAA8933072BC75A")))) return;
@@ -17,7 +17,7 @@ namespace SOLNOTEC.SDK.AndroidTV {
 			catch (Exception ex) {
 				onException("threadStartConnect", ex);
 			}
-			setPairingAddress(address);
+			forgetAddress(address);
 		}
 
 		/// <summary>

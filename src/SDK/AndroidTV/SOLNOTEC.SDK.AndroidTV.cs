@@ -18,9 +18,9 @@ namespace SOLNOTEC.SDK.AndroidTV {
 		CPLLCSDKDeviceVideoServer videoServer;
 		AndroidTVPlayer player;
 		SOLNOTECAndroidTV tv;
-		int connectCount;
+		int pairingCount;
 		volatile bool disposing;
-		string prevPairedAddress = string.Empty;
+		string prevAddress = string.Empty;
 		volatile string savedHost = string.Empty;
 		readonly object lockObject = new object();
 
@@ -113,7 +113,7 @@ namespace SOLNOTEC.SDK.AndroidTV {
 				promptPolling = false,
 				isTcp = true,
 				defHost = string.Empty,
-				defPort = 6466,
+				defPort = SOLNOTECAndroidTV.cPort,
 			};
 		}
 
@@ -209,9 +209,9 @@ namespace SOLNOTEC.SDK.AndroidTV {
 			if (host == string.Empty) return;
 			// The address is recorded before the thread is queued, so applying the same host and
 			// port again does not reconnect.
-			if (currAddress == prevPairedAddress) return;
+			if (currAddress == prevAddress) return;
 
-			prevPairedAddress = currAddress;
+			prevAddress = currAddress;
 			savedHost = host;
 
 			// Connecting runs on the thread pool, and savedHost is volatile so the pairing thread
@@ -219,11 +219,11 @@ namespace SOLNOTEC.SDK.AndroidTV {
 			ThreadPool.QueueUserWorkItem(new(threadStartConnect));
 		}
 
-		void setPairingAddress(string c) {
+		void forgetAddress(string c) {
 			onConsole?.Invoke(sName("EAA8933072BC8B5") + c);
 			// This clears the remembered address only if it still equals c, so the next apply
 			// connects again, while a newer address stored in the meantime is kept.
-			Interlocked.CompareExchange(ref prevPairedAddress, string.Empty, c);
+			Interlocked.CompareExchange(ref prevAddress, string.Empty, c);
 		}
 
 		/// <summary>
@@ -315,7 +315,7 @@ namespace SOLNOTEC.SDK.AndroidTV {
 			// Only one pairing thread may be queued at a time; the count goes from 0 to 1 here and
 			// back to 0 in the finally of threadStartPair, so calls made during a running attempt
 			// are dropped.
-			if (Interlocked.CompareExchange(ref connectCount, 1, 0) != 0) return;
+			if (Interlocked.CompareExchange(ref pairingCount, 1, 0) != 0) return;
 
 			ThreadPool.QueueUserWorkItem(new(threadStartPair));
 		}
@@ -352,13 +352,13 @@ namespace SOLNOTEC.SDK.AndroidTV {
 		void threadStartPair(object? a) {
 			try {
 				// The thread may start after Dispose, so disposing is checked again here.
-				if (!disposing) tv.startPairing(savedHost, sName("EAA8933072BCC04"), 6467);
+				if (!disposing) tv.startPairing(savedHost, sName("EAA8933072BCC04"), SOLNOTECAndroidTV.cPairPort);
 			}
 			catch (Exception ex) {
 				onException(sName("EAA8933072BCC60"), ex);
 			}
 			finally {
-				Interlocked.Exchange(ref connectCount, 0);
+				Interlocked.Exchange(ref pairingCount, 0);
 			}
 		}
 	}
