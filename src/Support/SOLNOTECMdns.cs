@@ -32,13 +32,13 @@ namespace SOLNOTEC.Support
         /// Guards every collection below, because the receive threads write them while Browse reads
         /// them.
         /// </summary>
-        private readonly object lckDisc = new object();
+        private readonly object lockBrowse = new object();
         /// <summary>
-        /// Null until the first Browse, so replies arriving before then are dropped in rxOut.
+        /// Null until the first Browse, so replies arriving before then are dropped in parseReply.
         /// </summary>
-        private string disc;
+        private string serviceName;
         private HashSet<string> found;
-        private Dictionary<string, string> cname;
+        private Dictionary<string, string> srvTarget;
         /// <summary>
         /// Keyed by instance name; instances with no SRV record are emitted with port 0.
         /// </summary>
@@ -46,8 +46,8 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Address of the host that sent the PTR, used when no A record resolves the SRV target.
         /// </summary>
-        private Dictionary<string, string> sta;
-        private Dictionary<string, string> inst;
+        private Dictionary<string, string> ptrSender;
+        private Dictionary<string, string> hostAddress;
         private Dictionary<string, Dictionary<string, string>> txt;
         /// <summary>
         /// Instances already emitted, so repeated announcements and the final pass never report one
@@ -75,41 +75,41 @@ namespace SOLNOTEC.Support
             List<SOLNOTECMdnsService> list = new List<SOLNOTECMdnsService>();
             try
             {
-                lock (lckDisc)
+                lock (lockBrowse)
                 {
                     // All state is replaced at once under the lock, so a Browse running at the
                     // same time as another loses the first call's results.
-                    disc = qname(service);
+                    serviceName = qname(service);
                     found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    cname = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    srvTarget = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     port = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                    sta = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    inst = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    ptrSender = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    hostAddress = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     txt = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
                     done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     res = new List<SOLNOTECMdnsService>();
                 }
 
-                byte[] queryQU = query(disc, true);
-                byte[] queryQM = query(disc, false);
+                byte[] queryQU = query(serviceName, true);
+                byte[] queryQM = query(serviceName, false);
                 IPEndPoint group = new IPEndPoint(IPAddress.Parse(groupAddress), groupPort);
-                List<sock> ss = new List<sock>();
+                List<BrowseSocket> ss = new List<BrowseSocket>();
                 using (SOLNOTECUdp rx = new SOLNOTECUdp(groupAddress, groupPort, true, false, true, true))
                 {
                     try
                     {
-                        foreach (IPAddress a in addrs())
+                        foreach (IPAddress a in sourceAddresses())
                         {
-                            sock s = sock.bind(a, this);
+                            BrowseSocket s = BrowseSocket.bind(a, this);
                             if (s != null) { ss.Add(s); }
                         }
                         if (ss.Count == 0) { if (onConsole != null) { onConsole("[SOLNOTECMdns] WARN: no usable local address"); } }
 
-                        // Replies reach rxOut from this listener and from each bound socket, and
+                        // Replies reach parseReply from this listener and from each bound socket, and
                         // all of them share the same lock.
                         rx.traceRx = false;
                         rx.onException = logException;
-                        rx.onDataBytes = rxOut;
+                        rx.onDataBytes = parseReply;
                         // mDNS responders expect multicast packets sent with IP TTL 255.
                         rx.multicastTtl = 255;
                         rx.Start();
@@ -123,7 +123,7 @@ namespace SOLNOTEC.Support
                         int sleep = Math.Min(1100, win / 3);
                         while (true)
                         {
-                            foreach (sock sk in ss) { sk.send(queryQU, group); }
+                            foreach (BrowseSocket sk in ss) { sk.send(queryQU, group); }
                             if (rx.IsRunning) { rx.Send(queryQM, group); }
 
                             int remain = (int)(win - w.ElapsedMilliseconds);
@@ -139,12 +139,12 @@ namespace SOLNOTEC.Support
                     {
                         // The browse sockets are closed before the listener is disposed, so no
                         // reply is parsed during the final pass.
-                        foreach (sock sk in ss) { sk.Dispose(); }
+                        foreach (BrowseSocket sk in ss) { sk.Dispose(); }
                     }
                 }
 
                 // resolve anything seen without a full SRV+A in the datagram
-                lock (lckDisc)
+                lock (lockBrowse)
                 {
                     // Instances seen only through PTR are still reported, using the PTR sender's
                     // address and whatever SRV or TXT data arrived.
@@ -169,7 +169,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// All usable source addresses; IPAddress.Any when there is none.
         /// </summary>
-        private List<IPAddress> addrs()
+        private List<IPAddress> sourceAddresses()
         {
             List<IPAddress> list = SOLNOTECUdp.localAddresses(true, this.onConsole, this.onException)
                 .Select(delegate(System.Net.NetworkInformation.UnicastIPAddressInformation u) { return u.Address; })
@@ -205,7 +205,7 @@ namespace SOLNOTEC.Support
             return packet.ToArray();
         }
 
-        private void rxOut(IPEndPoint from, byte[] data)
+        private void parseReply(IPEndPoint from, byte[] data)
         {
             if (traceRx) { if (onConsole != null) { onConsole("[SOLNOTECMdns] rx " + data.Length + "B from " + from); } }
             try
@@ -224,14 +224,14 @@ namespace SOLNOTEC.Support
 
                 pos = 12;
                 // Each question is a name followed by 4 bytes of type and class.
-                for (len = 0; len < qd; len = len + 1) { dns(data, ref pos); pos += 4; }
+                for (len = 0; len < qd; len = len + 1) { readName(data, ref pos); pos += 4; }
 
-                lock (lckDisc)
+                lock (lockBrowse)
                 {
-                    if (disc == null) { return; }
+                    if (serviceName == null) { return; }
                     for (rec = 0; rec < rr && pos + 10 <= data.Length; rec = rec + 1)
                     {
-                        String rname = dns(data, ref pos);
+                        String rname = readName(data, ref pos);
                         // The fixed record header is type(2) class(2) ttl(4) rdlength(2), so
                         // rdlength sits at pos+8.
                         if (pos + 10 > data.Length) { break; }
@@ -249,12 +249,12 @@ namespace SOLNOTEC.Support
                             case 12: /* PTR */
                                 // Only PTRs for the browsed type count, and they alone add
                                 // instances.
-                                if (rname.Equals(disc, StringComparison.OrdinalIgnoreCase))
+                                if (rname.Equals(serviceName, StringComparison.OrdinalIgnoreCase))
                                 {
                                     int ptr = start;
-                                    String instance = dns(data, ref ptr);
+                                    String instance = readName(data, ref ptr);
                                     found.Add(instance);
-                                    sta[instance] = from.Address.ToString();
+                                    ptrSender[instance] = from.Address.ToString();
                                 }
                                 break;
                             case 33: /* SRV: priority weight port target */
@@ -265,7 +265,7 @@ namespace SOLNOTEC.Support
                                     // datagram.
                                     int target = start + 6;
                                     port[rname] = ((data[start + 4] << 8) | data[start + 5]);
-                                    cname[rname] = dns(data, ref target);
+                                    srvTarget[rname] = readName(data, ref target);
                                 }
                                 break;
                             case 16: /* TXT */
@@ -290,7 +290,7 @@ namespace SOLNOTEC.Support
                             case 1: /* A */
                                 // Only IPv4 is kept. Other record types, including AAAA, are
                                 // passed over through rdlength.
-                                if (len == 4) { inst[rname] = new IPAddress(new byte[] { data[start], data[start + 1], data[start + 2], data[start + 3] }).ToString(); }
+                                if (len == 4) { hostAddress[rname] = new IPAddress(new byte[] { data[start], data[start + 1], data[start + 2], data[start + 3] }).ToString(); }
                                 break;
                         }
                         // Always advances by rdlength, whatever the case above consumed.
@@ -299,7 +299,7 @@ namespace SOLNOTEC.Support
 
                     // An instance is emitted as soon as its SRV target has an A record, even when
                     // the SRV and the A arrived in different datagrams.
-                    foreach (string key in found.Where(delegate(string x) { return !done.Contains(x) && cname.ContainsKey(x) && inst.ContainsKey(cname[x]); }).ToList())
+                    foreach (string key in found.Where(delegate(string x) { return !done.Contains(x) && srvTarget.ContainsKey(x) && hostAddress.ContainsKey(srvTarget[x]); }).ToList())
                     {
                         emit(key);
                     }
@@ -312,7 +312,7 @@ namespace SOLNOTEC.Support
         {
             SOLNOTECMdnsService svc = new SOLNOTECMdnsService();
             string host;
-            cname.TryGetValue(instance, out host);
+            srvTarget.TryGetValue(instance, out host);
             Dictionary<string, string> record;
             string address;
             int portNo;
@@ -320,11 +320,11 @@ namespace SOLNOTEC.Support
             txt.TryGetValue(instance, out record);
             // The A record of the SRV target is preferred, with the PTR sender's address as the
             // fallback.
-            if (host == null || !inst.TryGetValue(host, out address)) { sta.TryGetValue(instance, out address); }
+            if (host == null || !hostAddress.TryGetValue(host, out address)) { ptrSender.TryGetValue(instance, out address); }
 
             // "Living Room._androidtvremote2._tcp.local" gives the name "Living Room".
-            svc.Name = instance.EndsWith("." + disc, StringComparison.OrdinalIgnoreCase) ? instance.Substring(0, instance.Length - disc.Length - 1) : instance;
-            svc.Service = disc;
+            svc.Name = instance.EndsWith("." + serviceName, StringComparison.OrdinalIgnoreCase) ? instance.Substring(0, instance.Length - serviceName.Length - 1) : instance;
+            svc.Service = serviceName;
             svc.Host = host ?? String.Empty;
             svc.Address = address ?? String.Empty;
             svc.Port = portNo;
@@ -333,7 +333,7 @@ namespace SOLNOTEC.Support
             done.Add(instance);
             res.Add(svc);
             if (onConsole != null) { onConsole("[SOLNOTECMdns] found " + svc); }
-            // Runs while lckDisc is held, so a handler must not wait on a thread that takes this
+            // Runs while lockBrowse is held, so a handler must not wait on a thread that takes this
             // lock. Exceptions from the handler are caught so that parsing continues.
             try { if (onFound != null) { onFound(svc); } } catch (Exception ex) { if (onException != null) { onException("onFound", ex); } }
         }
@@ -341,7 +341,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Decode a DNS name with compression (RFC 1035 4.1.4), starting at offset; offset advances past the name.
         /// </summary>
-        private static string dns(byte[] data, ref int offset)
+        private static string readName(byte[] data, ref int offset)
         {
             int pos = offset;
             bool jumped = false;
@@ -378,17 +378,17 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// One bound multicast browse socket, with a dedicated receive thread.
         /// </summary>
-        private sealed partial class sock : IDisposable
+        private sealed partial class BrowseSocket : IDisposable
         {
             private readonly System.Net.Sockets.Socket sk;
             private readonly SOLNOTECMdns owner;
-            private readonly IPAddress lip;
+            private readonly IPAddress localAddress;
             private volatile bool alive = true;
 
-            private sock(System.Net.Sockets.Socket socket, IPAddress local, SOLNOTECMdns browser)
+            private BrowseSocket(System.Net.Sockets.Socket socket, IPAddress local, SOLNOTECMdns browser)
             {
                 sk = socket;
-                lip = local;
+                localAddress = local;
                 owner = browser;
                 // Background thread, so it never keeps the process alive after Browse returns.
                 new Thread(rx) { IsBackground = true, Name = "SOLNOTECMdns.rx " + local }.Start();

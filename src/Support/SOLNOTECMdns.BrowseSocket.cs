@@ -6,13 +6,13 @@ namespace SOLNOTEC.Support
 {
     public partial class SOLNOTECMdns
     {
-        private sealed partial class sock
+        private sealed partial class BrowseSocket
         {
             /// <summary>
             /// A UDP socket bound to local on an ephemeral port, sending multicast out of that
             /// address; null on failure, reported through owner's console.
             /// </summary>
-            public static sock bind(IPAddress local, SOLNOTECMdns owner)
+            public static BrowseSocket bind(IPAddress local, SOLNOTECMdns owner)
             {
                 Socket s = null;
                 try
@@ -21,7 +21,7 @@ namespace SOLNOTEC.Support
                     s.Bind(new IPEndPoint(local, 0));
                     s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, local.GetAddressBytes());
                     s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 255);
-                    return new sock(s, local, owner);
+                    return new BrowseSocket(s, local, owner);
                 }
                 catch (Exception ex)
                 {
@@ -39,7 +39,7 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception ex)
                 {
-                    if (this.owner.onConsole != null) this.owner.onConsole("[SOLNOTECMdns] send from " + this.lip + " failed: " + ex.Message);
+                    if (this.owner.onConsole != null) this.owner.onConsole("[SOLNOTECMdns] send from " + this.localAddress + " failed: " + ex.Message);
                 }
             }
 
@@ -58,11 +58,11 @@ namespace SOLNOTEC.Support
                         int n = this.sk.ReceiveFrom(buffer, ref from);
                         byte[] data = new byte[n];
                         Buffer.BlockCopy(buffer, 0, data, 0, n);
-                        this.owner.rxOut((IPEndPoint)from, data);
+                        this.owner.parseReply((IPEndPoint)from, data);
                     }
                     catch (Exception ex)
                     {
-                        if (this.alive && this.owner.onConsole != null) this.owner.onConsole("[SOLNOTECMdns] rx on " + this.lip + " ended: " + ex.Message);
+                        if (this.alive && this.owner.onConsole != null) this.owner.onConsole("[SOLNOTECMdns] rx on " + this.localAddress + " ended: " + ex.Message);
                         return;
                     }
                 }
