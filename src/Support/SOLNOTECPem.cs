@@ -31,15 +31,15 @@ namespace SOLNOTEC.Support
                 RSAParameters rsa = rsaKey(privateKeyPem);
                 if (Type.GetType("System.Security.Cryptography.X509Certificates.X509CertificateCore, System.Security") != null)
                 {
-                    return rsaXp(raw, rsa, onConsole);
+                    return certificateReflected(raw, rsa, onConsole);
                 }
                 if (typeof(Object).Assembly.GetName().Name == "System.Private.CoreLib")
                 {
                     // netstandard/.NET5+: RSACryptoServiceProvider is Windows-only
-                    return rsaCore(raw, rsa, onConsole);
+                    return certificateCore(raw, rsa, onConsole);
                 }
                 /* .Net Frameworks/.Net */
-                return rsaCrtCrt(raw, rsa, onConsole);
+                return certificateFramework(raw, rsa, onConsole);
             }
             catch (Exception ex)
             {
@@ -51,7 +51,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Attaches the key through a persisted RSACryptoServiceProvider and X509Certificate2.PrivateKey.
         /// </summary>
-        private static X509Certificate2 rsaCrtCrt(byte[] der, RSAParameters rsa, Action<string> onConsole)
+        private static X509Certificate2 certificateFramework(byte[] der, RSAParameters rsa, Action<string> onConsole)
         {
             if (onConsole != null) { onConsole("[SOLNOTECPem] certificate .NETFX"); }
                 X509Certificate2 cert = new X509Certificate2(der);
@@ -75,7 +75,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Attaches the key with CopyWithPrivateKey and re-imports the result through a PKCS#12 export.
         /// </summary>
-        private static X509Certificate2 rsaCore(byte[] der, RSAParameters rsa, Action<string> onConsole)
+        private static X509Certificate2 certificateCore(byte[] der, RSAParameters rsa, Action<string> onConsole)
         {
             if (onConsole != null) { onConsole("[SOLNOTECPem] certificate .NetCore"); }
             using (RSA key = RSA.Create())
@@ -98,7 +98,7 @@ namespace SOLNOTEC.Support
         /// Builds the certificate by reflection on the System.Security assembly
         /// (ImportCertificate/SetPrivateKey) and re-imports its export.
         /// </summary>
-        private static X509Certificate2 rsaXp(byte[] der, RSAParameters rsa, Action<string> onConsole)
+        private static X509Certificate2 certificateReflected(byte[] der, RSAParameters rsa, Action<string> onConsole)
         {
             if (onConsole != null) { onConsole("[SOLNOTECPem] certificate NEXP"); }
             Assembly platform = Assembly.Load("System.Security");
@@ -108,14 +108,14 @@ namespace SOLNOTEC.Support
 
             RSA key = RSA.Create();
             key.ImportParameters(rsa);
-            object credentialCore = Activator.CreateInstance(certType);
-            certType.GetProperty("Password").SetValue(credentialCore, "", null);
+            object reflected = Activator.CreateInstance(certType);
+            certType.GetProperty("Password").SetValue(reflected, "", null);
             certType.GetMethod("ImportCertificate", new Type[] { certCoreType }).Invoke(
-                credentialCore, new object[] { Activator.CreateInstance(certCoreType, new object[] { der }) });
-            certType.GetMethod("SetPrivateKey", new Type[] { typeof(AsymmetricAlgorithm) }).Invoke(credentialCore, new object[] { key });
+                reflected, new object[] { Activator.CreateInstance(certCoreType, new object[] { der }) });
+            certType.GetMethod("SetPrivateKey", new Type[] { typeof(AsymmetricAlgorithm) }).Invoke(reflected, new object[] { key });
 
             X509Certificate2 credential = new X509Certificate2(
-                (byte[])certType.GetMethod("Export", Type.EmptyTypes).Invoke(credentialCore, null),
+                (byte[])certType.GetMethod("Export", Type.EmptyTypes).Invoke(reflected, null),
                 "",
                 X509KeyStorageFlags.Exportable);
 
@@ -151,10 +151,10 @@ namespace SOLNOTEC.Support
         public static RSAParameters rsaKey(string pem)
         {
             int half;
-            byte[] pk;
+            byte[] pkcs1;
             if ((pem ?? string.Empty).Contains("BEGIN RSA PRIVATE KEY"))
             {
-                pk = der(pem, "RSA PRIVATE KEY"); // PKCS#1
+                pkcs1 = der(pem, "RSA PRIVATE KEY"); // PKCS#1
             }
             else
             {
@@ -170,10 +170,10 @@ namespace SOLNOTEC.Support
                 // algorithm identifier
                 r.skip();
 
-                pk = r.next(0x04);
+                pkcs1 = r.next(0x04);
             }
 
-            SOLNOTECPem.Reader reader = new SOLNOTECPem.Reader(pk);
+            SOLNOTECPem.Reader reader = new SOLNOTECPem.Reader(pkcs1);
             reader.open(0x30);
             // version
             reader.next();
@@ -192,12 +192,12 @@ namespace SOLNOTEC.Support
             {
                 Modulus = modulus,
                 Exponent = exponent,
-                D = rsaDer(d, modulus.Length),
-                P = rsaDer(p, half),
-                Q = rsaDer(q, half),
-                DP = rsaDer(dp, half),
-                DQ = rsaDer(dq, half),
-                InverseQ = rsaDer(inverseQ, half)
+                D = zeroPad(d, modulus.Length),
+                P = zeroPad(p, half),
+                Q = zeroPad(q, half),
+                DP = zeroPad(dp, half),
+                DQ = zeroPad(dq, half),
+                InverseQ = zeroPad(inverseQ, half)
             };
         }
 
@@ -236,38 +236,38 @@ namespace SOLNOTEC.Support
                     RSAParameters param = key.ExportParameters(true);
                     // A null commonName falls back to "Edge Module". Tag 12 is UTF8String.
                     byte[] subject = seq(set(seq(oid(0x55, 0x04, 0x03), der(12, Encoding.UTF8.GetBytes(commonName ?? "Edge Module")))));
-                    byte[] id = seq(oid(0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x0B), der(5, new byte[0]));
+                    byte[] signatureAlgorithm = seq(oid(0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x0B), der(5, new byte[0]));
                     DateTime now = DateTime.UtcNow;
-                    byte[] spki = seq(seq(oid(0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x01), der(5, new byte[0])), bit(seq(int0(param.Modulus), int0(param.Exponent))));
-                    byte[] bcret = seq(oid(0x55, 0x1D, 0x13), der(1, new byte[] { 0xFF }), der(4, seq(der(1, new byte[] { 0xFF }), int0(new byte[] { 0 }))));
-                    byte[] sno = new byte[8];
-                    RandomNumberGenerator rngc = RandomNumberGenerator.Create();
+                    byte[] spki = seq(seq(oid(0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x01), der(5, new byte[0])), bit(seq(integer(param.Modulus), integer(param.Exponent))));
+                    byte[] basicConstraints = seq(oid(0x55, 0x1D, 0x13), der(1, new byte[] { 0xFF }), der(4, seq(der(1, new byte[] { 0xFF }), integer(new byte[] { 0 }))));
+                    byte[] serial = new byte[8];
+                    RandomNumberGenerator random = RandomNumberGenerator.Create();
                     try
                     {
-                        rngc.GetBytes(sno);
+                        random.GetBytes(serial);
                     }
                     finally
                     {
-                        if (rngc != null) { rngc.Dispose(); }
+                        if (random != null) { random.Dispose(); }
                     }
-                    // Clears the top bit so the serial is positive, and sets 0x40 so int0 never
+                    // Clears the top bit so the serial is positive, and sets 0x40 so integer never
                     // strips the first byte. 0xC7 becomes 0x47, and the serial always stays 8
                     // bytes.
-                    sno[0] = (byte)((sno[0] & 0x3F) | 0x40);
+                    serial[0] = (byte)((serial[0] & 0x3F) | 0x40);
                     // TBS order: explicit [0] version 2 (v3), serial, algorithm, issuer, validity,
                     // subject, key, [3] extensions. Issuer and subject are the same bytes because
                     // the certificate is self-signed. Validity starts one day back to tolerate
                     // clock skew.
-                    byte[] tbs = seq(der(0xA0, int0(new byte[] { 2 })), int0(sno), id, subject, seq(tim(now.AddDays(-1)), tim(now.AddYears(years))), subject, spki, der(0xA3, seq(bcret)));
+                    byte[] tbs = seq(der(0xA0, integer(new byte[] { 2 })), integer(serial), signatureAlgorithm, subject, seq(derTime(now.AddDays(-1)), derTime(now.AddYears(years))), subject, spki, der(0xA3, seq(basicConstraints)));
                     byte[] sig = sign(key, tbs);
                     // The algorithm identifier appears inside the TBS and again here, and both
                     // copies must match.
-                    byte[] certDer = seq(tbs, id, bit(sig));
+                    byte[] certDer = seq(tbs, signatureAlgorithm, bit(sig));
                     // PKCS#1 layout with version 0, which rsaKey reads through its "RSA PRIVATE
                     // KEY" branch.
-                    byte[] pk = seq(int0(new byte[] { 0 }), int0(param.Modulus), int0(param.Exponent), int0(param.D), int0(param.P), int0(param.Q), int0(param.DP), int0(param.DQ), int0(param.InverseQ));
+                    byte[] pkcs1 = seq(integer(new byte[] { 0 }), integer(param.Modulus), integer(param.Exponent), integer(param.D), integer(param.P), integer(param.Q), integer(param.DP), integer(param.DQ), integer(param.InverseQ));
                     certificatePem = block(certDer, "CERTIFICATE");
-                    privateKeyPem = block(pk, "RSA PRIVATE KEY");
+                    privateKeyPem = block(pkcs1, "RSA PRIVATE KEY");
                     if (onConsole != null) { onConsole("[SOLNOTECPem] selfSigned <<< der=" + certDer.Length); }
                     return true;
                 }
@@ -373,7 +373,7 @@ namespace SOLNOTEC.Support
             return der(0x03, der(new byte[][] { new byte[1], content }));
         }
 
-        private static byte[] int0(byte[] value)
+        private static byte[] integer(byte[] value)
         {
             int skip = 0;
             // Leading zeros are stripped but at least one byte is kept, so value must hold at
@@ -393,7 +393,7 @@ namespace SOLNOTEC.Support
             return der(2, trimmed);
         }
 
-        private static byte[] tim(DateTime time)
+        private static byte[] derTime(DateTime time)
         {
             CultureInfo culture = CultureInfo.InvariantCulture;
             // UTCTime is used before 2050 and GeneralizedTime from 2050 on; both are written in
@@ -405,7 +405,7 @@ namespace SOLNOTEC.Support
             return der(23, Encoding.ASCII.GetBytes(time.ToString("yyMMddHHmmss", culture) + "Z"));
         }
 
-        private static byte[] rsaDer(byte[] value, int size)
+        private static byte[] zeroPad(byte[] value, int size)
         {
             // Values already at least size long are returned as they are. Shorter ones are
             // left-padded with zeros: {0x01,0x02} at size 4 gives {0,0,1,2}.
