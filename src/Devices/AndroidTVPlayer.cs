@@ -234,7 +234,7 @@ namespace SOLNOTEC.Devices
         private void mediaDevice()
         {
             onConsole?.Invoke("Release capability - physical media ports");
-            var MediaDeviceContentAttributes = new List<SOLNOTECMediaDeviceContentAttribute>() { SOLNOTECMediaDeviceContentAttribute.Video, SOLNOTECMediaDeviceContentAttribute.Audio };
+            var contentAttributes = new List<SOLNOTECMediaDeviceContentAttribute>() { SOLNOTECMediaDeviceContentAttribute.Video, SOLNOTECMediaDeviceContentAttribute.Audio };
             // The box has one fixed path, with the source node feeding the single HDMI output, and
             // routing is not offered as a control.
             media.hasNodeSubContainers = false;
@@ -244,7 +244,7 @@ namespace SOLNOTEC.Devices
             {
                 Entity = null,
                 Name = "Android TV Output",
-                ContentAttributes = MediaDeviceContentAttributes,
+                ContentAttributes = contentAttributes,
                 SubContainerId = null
             };
 
@@ -255,14 +255,14 @@ namespace SOLNOTEC.Devices
                 Group = null,
                 SlotLabel = null,
                 Type = SOLNOTECMediaDeviceConnectorType.Hdmi,
-                ContentAttributes = MediaDeviceContentAttributes
+                ContentAttributes = contentAttributes
             };
 
             media.nodes[cSource] = new SOLNOTECMediaDeviceNode()
             {
                 Entity = null,
                 Name = "Android TV",
-                ContentAttributes = MediaDeviceContentAttributes,
+                ContentAttributes = contentAttributes,
                 SubContainerId = null
             };
 
@@ -287,48 +287,47 @@ namespace SOLNOTEC.Devices
         private void transport()
         {
             onConsole?.Invoke("Release capability - Transport Controls");
-            var _playback = playback;
             // Status starts at Stop but hasStatus is false, so it is never reported.
             // hasContentInfo is true because setPlaybackAppName fills in the title.
-            _playback.status = SOLNOTECMediaPlaybackPlaybackStatus.Stop;
-            _playback.contentInfo = new SOLNOTECMediaPlaybackContentInfo();
+            playback.status = SOLNOTECMediaPlaybackPlaybackStatus.Stop;
+            playback.contentInfo = new SOLNOTECMediaPlaybackContentInfo();
 
-            _playback.hasStatus = false;
-            _playback.hasContentInfo = true;
-            _playback.hasChapterPosition = false;
-            _playback.hasPosition = false;
-            _playback.hasRepeatMode = false;
-            _playback.hasShuffleMode = false;
-            _playback.hasEject = false;
-            _playback.hasFavorite = false;
-            _playback.hasFirst = false;
-            _playback.hasLast = false;
-            _playback.hasLive = false;
-            _playback.hasNextDisc = false;
-            _playback.hasPreviousDisc = false;
-            _playback.hasRecord = false;
-            _playback.hasRepeat = false;
-            _playback.hasReplay = false;
-            _playback.hasSelectItem = false;
-            _playback.hasSetRepeatMode = false;
-            _playback.hasSetShuffleMode = false;
-            _playback.hasShuffle = false;
-            _playback.hasSpeedSlow = false;
-            _playback.hasUserFeedbackNegative = false;
-            _playback.hasUserFeedbackPositive = false;
+            playback.hasStatus = false;
+            playback.hasContentInfo = true;
+            playback.hasChapterPosition = false;
+            playback.hasPosition = false;
+            playback.hasRepeatMode = false;
+            playback.hasShuffleMode = false;
+            playback.hasEject = false;
+            playback.hasFavorite = false;
+            playback.hasFirst = false;
+            playback.hasLast = false;
+            playback.hasLive = false;
+            playback.hasNextDisc = false;
+            playback.hasPreviousDisc = false;
+            playback.hasRecord = false;
+            playback.hasRepeat = false;
+            playback.hasReplay = false;
+            playback.hasSelectItem = false;
+            playback.hasSetRepeatMode = false;
+            playback.hasSetShuffleMode = false;
+            playback.hasShuffle = false;
+            playback.hasSpeedSlow = false;
+            playback.hasUserFeedbackNegative = false;
+            playback.hasUserFeedbackPositive = false;
 
             // Each transport button maps to one Android media key. Scan uses rewind and fast
             // forward, while skip uses the skip keys.
-            _playback.onPlay = sendKeyWithConsole(cPlay);
-            _playback.onPause = sendKeyWithConsole(cPause);
-            _playback.onTogglePlayPause = sendKeyWithConsole(cPlayPause);
-            _playback.onStop = sendKeyWithConsole(cStop);
-            _playback.onNext = sendKeyWithConsole(cNext);
-            _playback.onPrevious = sendKeyWithConsole(cPrevious);
-            _playback.onForwardSkip = sendKeyWithConsole(cSkipAhead);
-            _playback.onReverseSkip = sendKeyWithConsole(cSkipBack);
-            _playback.onForwardScan = sendKeyWithConsole(cForward);
-            _playback.onReverseScan = sendKeyWithConsole(cRewind);
+            playback.onPlay = sendKeyWithConsole(cPlay);
+            playback.onPause = sendKeyWithConsole(cPause);
+            playback.onTogglePlayPause = sendKeyWithConsole(cPlayPause);
+            playback.onStop = sendKeyWithConsole(cStop);
+            playback.onNext = sendKeyWithConsole(cNext);
+            playback.onPrevious = sendKeyWithConsole(cPrevious);
+            playback.onForwardSkip = sendKeyWithConsole(cSkipAhead);
+            playback.onReverseSkip = sendKeyWithConsole(cSkipBack);
+            playback.onForwardScan = sendKeyWithConsole(cForward);
+            playback.onReverseScan = sendKeyWithConsole(cRewind);
         }
 
         private void menus()
