@@ -16,7 +16,7 @@ namespace SOLNOTEC.Tests
     /// </summary>
     public class AndroidTVFixture : IDisposable
     {
-        public readonly TvStandIn standIn = new TvStandIn(6467, 6466);
+        public readonly TvStandIn standIn = new TvStandIn(SOLNOTECAndroidTV.cPairPort, SOLNOTECAndroidTV.cPort);
         public readonly SOLNOTECAndroidTV tv = new SOLNOTECAndroidTV();
         public int notPaired, updates, refusedAtNotPaired, notPairedAfterFourth;
         public bool made, staged, started, keptAfterWrong, available;
@@ -45,11 +45,11 @@ namespace SOLNOTEC.Tests
                 this.made = SOLNOTECAndroidTV.makeCertificate(out certificatePem, out privateKeyPem);
                 this.staged = this.tv.setCertificate(certificatePem, privateKeyPem);
                 int from = this.mark();
-                this.tv.Link("127.0.0.1", 6466);
+                this.tv.Link("127.0.0.1", SOLNOTECAndroidTV.cPort);
                 AndroidTVFixture.waitFor(() => this.notPaired > 0, 15000);
                 this.refusedAtNotPaired = this.linesFrom(from, "remote refused").Count;
                 AndroidTVFixture.waitFor(() => this.linesFrom(from, "remote refused").Count >= 4, 5000);
-                this.started = this.tv.startPairing("127.0.0.1", "tests", 6467);
+                this.started = this.tv.startPairing("127.0.0.1", "tests", SOLNOTECAndroidTV.cPairPort);
                 this.code = this.standIn.code;
                 if (this.code == null) return;
                 // Same nonce, another first byte: fails the client's own hash check.
@@ -201,7 +201,7 @@ namespace SOLNOTEC.Tests
         public void malformedCodeKeepsThePairingLink()
         {
             this.fx.pair();
-            Assert.True(this.fx.tv.startPairing("127.0.0.1", "tests", 6467));
+            Assert.True(this.fx.tv.startPairing("127.0.0.1", "tests", SOLNOTECAndroidTV.cPairPort));
             try
             {
                 Assert.False(this.fx.tv.finishPairing("12345"));

@@ -1,5 +1,6 @@
 // Stand-in for an Android TV: the console program around TvStandIn. Not the TV's code.
 using System;
+using SOLNOTEC.Devices;
 
 namespace AndroidTVStandIn
 {
@@ -8,8 +9,8 @@ namespace AndroidTVStandIn
         // Args: [pairPort] [remotePort]. Stdin lines: power on, power off, app <package>, quit.
         public static int Main(string[] args)
         {
-            int pairPort = args.Length > 0 ? int.Parse(args[0]) : 6467;
-            int remotePort = args.Length > 1 ? int.Parse(args[1]) : 6466;
+            int pairPort = args.Length > 0 ? int.Parse(args[0]) : SOLNOTECAndroidTV.cPairPort;
+            int remotePort = args.Length > 1 ? int.Parse(args[1]) : SOLNOTECAndroidTV.cPort;
             using (var tv = new TvStandIn(pairPort, remotePort))
             {
                 tv.onLine = Console.WriteLine;

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using SOLNOTEC.Devices;
 using SOLNOTEC.Support;
 
 namespace AndroidTVStandIn
@@ -53,7 +54,7 @@ namespace AndroidTVStandIn
         /// </summary>
         public string code { get { return this._code; } }
 
-        public TvStandIn(int pairPort = 6467, int remotePort = 6466)
+        public TvStandIn(int pairPort = SOLNOTECAndroidTV.cPairPort, int remotePort = SOLNOTECAndroidTV.cPort)
         {
             this.pairPort = pairPort;
             this.remotePort = remotePort;
